@@ -950,6 +950,7 @@ namespace MView
 			// playback style.
 			if (TimeSpan.Zero < App.StartTime)
 				Start = App.StartTime;
+			App.StartTime = TimeSpan.Zero;	// used once: later files start by the playback style
 
 			// A saved position beyond the end restarts from zero.
 			if (mediaElement.NaturalDuration.TimeSpan < Start)
