@@ -87,8 +87,7 @@ namespace ControlLibrary
 		/// <summary>
 		/// The one entry of an .mvap
 		/// </summary>
-		public void Save(XmlWriter writer, string media)
-			=> Save(writer, PlayList.Where(p => p.strPath.Equals(media, StringComparison.OrdinalIgnoreCase)).Take(1));
+		public void Save(XmlWriter writer, string media) => Save(writer, [media], 1);
 
 		/// <summary>
 		/// The entries of the recent files, in their order, at most count
