@@ -48,8 +48,7 @@ namespace FileThumbnail
 				vThumb1.Add(new () { time = new TimeSpan(mark), Image = image });
 			}
 			List<THUMB> frames = ToThumbnails != null ? await ToThumbnails(file, width, count)
-				: await ImageGenerator.Grab(file, width,
-					length => Enumerable.Range(0, count).Select(i => length * ((i + 0.5) / count)), token);
+				: await ImageGenerator.Grab(file, width, length => PreviewTimes(length, count), token);
 			if (token.IsCancellationRequested) return;
 			vThumb2.AddRange(frames);
 			isThumb = true;
@@ -74,6 +73,12 @@ namespace FileThumbnail
 			isBusy = false;
 			EndThumbnail?.Invoke(this, 0 < vThumb1.Count);
 		}
+
+		/// <summary>
+		/// Times of count preview frames, each in the middle of its part of the length
+		/// </summary>
+		public static IEnumerable<TimeSpan> PreviewTimes(TimeSpan length, int count)
+			=> Enumerable.Range(0, count).Select(i => length * ((i + 0.5) / count));
 
 		/// <summary>
 		/// The preview frame under a time, frame i covering [i, i + 1) / count of the length

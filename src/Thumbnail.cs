@@ -42,11 +42,9 @@ namespace MView
 
 		public static async Task<List<THUMB>> ToThumbnails(string file, int width, int count)
 		{
-			long length = GetDuration(file);
 			List<THUMB> list = [];
-			for (int i = 0; i < count; i++)
+			foreach (TimeSpan time in ThumbnailImage.PreviewTimes(new TimeSpan(GetDuration(file)), count))
 			{
-				TimeSpan time = new ((long)(length * ((i + 0.5) / count)));
 				if (await SceneToImage(file, time, width) is BitmapSource image)
 					list.Add(new () { time = time, Image = image });
 			}
