@@ -439,6 +439,7 @@ namespace MView
 		{
 			if (SystemMenu == null) return;
 			SystemMenu.PlacementTarget = this;
+			SystemMenu.CustomPopupPlacementCallback = placePopup;
 			bool max = WindowState.Maximized == WindowState;
 
 			// Menu item control

@@ -294,6 +294,7 @@ namespace MView
 			if (SystemMenu == null)
 				return;
 			SystemMenu.PlacementTarget = this;
+			SystemMenu.CustomPopupPlacementCallback = placePopup;
 			SystemMenu.IsOpen = true;
 		}
 
