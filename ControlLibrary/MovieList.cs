@@ -90,10 +90,10 @@ namespace ControlLibrary
 		public void Save(XmlWriter writer, string media) => Save(writer, [media], 1);
 
 		/// <summary>
-		/// The entries of the recent files, in their order, at most count
+		/// The recent files, in their order, at most count: with their entry, else with the path alone
 		/// </summary>
 		public void Save(XmlWriter writer, List<string> mruList, int count)
-			=> Save(writer, mruList.Select(Find).OfType<PlayData>().Take(count));
+			=> Save(writer, mruList.Take(count).Select(f => Find(f) ?? new () { strPath = f }));
 
 		private static void Save(XmlWriter writer, IEnumerable<PlayData> list)
 		{

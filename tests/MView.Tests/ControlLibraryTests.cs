@@ -54,7 +54,7 @@ namespace MView.Tests
 			{
 				writer.WriteStartElement("Settings");
 				writer.WriteElementString("Volume", "0.50");
-				list.Save(writer, [@"C:\A.mp4", @"C:\b.mp4"], 20);
+				list.Save(writer, [@"C:\A.mp4", @"C:\c.mvap", @"C:\b.mp4"], 20);
 				writer.WriteEndElement();
 			}
 
@@ -68,7 +68,7 @@ namespace MView.Tests
 				else if (reader.NodeType == XmlNodeType.EndElement)
 					after.Add(reader.Name);
 			}
-			Assert.Equal([@"C:\a.mp4", @"C:\b.mp4"], read.MRUList);
+			Assert.Equal([@"C:\a.mp4", @"C:\c.mvap", @"C:\b.mp4"], read.MRUList);		// c.mvap has no entry
 			Assert.Equal(TimeSpan.FromSeconds(10).Ticks, read.PlayList[0].Position);
 			Assert.Equal([50_000_000L, 70_000_000L], read.PlayList[0].vMark);
 			Assert.Equal(["Volume", "Settings"], after);		// the reader stops on PlayList's end tag
