@@ -90,7 +90,7 @@ namespace ControlLibrary
 		public void Save(XmlWriter writer, string media) => Save(writer, [media], 1);
 
 		/// <summary>
-		/// The recent files, in their order, at most count: with their entry, else with the path alone
+		/// The recent files, in their order, at most count: with their entry, else with an empty one
 		/// </summary>
 		public void Save(XmlWriter writer, List<string> mruList, int count)
 			=> Save(writer, mruList.Take(count).Select(f => Find(f) ?? new () { strPath = f }));
