@@ -953,8 +953,9 @@ namespace MView
 				Start = App.StartTime;
 			App.StartTime = TimeSpan.Zero;	// used once: later files start by the playback style
 
-			// A saved position beyond the end restarts from zero.
-			if (mediaElement.NaturalDuration.TimeSpan < Start)
+			// A saved position beyond the end restarts from zero, as does any position in media
+			// whose duration is unknown (0).
+			if (_dbTotalPos < Start.TotalMilliseconds)
 				Start = TimeSpan.Zero;
 			mediaElement.Position = Start;
 
