@@ -388,6 +388,18 @@ namespace MView
 				return;
 			}
 
+			// The folder is checked only for the chosen-folder option, before anything is stored.
+			// On failure the dialog stays open with focus on the folder box.
+			if ((bool)chkShort.IsChecked! && (bool)radAnys.IsChecked! && !Directory.Exists(txtFolder.Text))
+			{
+				MsgBox.Show(this,
+					MView.Properties.Resources.E_Folder + "\n" + txtFolder.Text,
+					MView.Properties.Resources.AppName,
+					MessageBoxButton.OK, MessageBoxImage.Warning);
+				txtFolder.Focus();
+				return;
+			}
+
 			VideoFile = cmbFile.Text;
 			ShortCutF = txtFolder.Text;
 
@@ -403,20 +415,7 @@ namespace MView
 				else if ((bool)radSame.IsChecked!)
 					Settings.Default.ShortCut = 2;
 				else if ((bool)radAnys.IsChecked!)
-				{
 					Settings.Default.ShortCut = 3;
-					// The folder is checked only for the chosen-folder option. On failure the
-					// dialog stays open with focus on the folder box.
-					if (!Directory.Exists(ShortCutF))
-					{
-						MsgBox.Show(this,
-							MView.Properties.Resources.E_Folder + "\n" + ShortCutF,
-							MView.Properties.Resources.AppName,
-							MessageBoxButton.OK, MessageBoxImage.Warning);
-						txtFolder.Focus();
-						return;
-					}
-				}
 			}
 
 			// The list is merged only when its count differs from the stored list.
