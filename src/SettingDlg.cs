@@ -351,8 +351,7 @@ namespace MView
 		}
 
 		/// <summary>
-		/// A browsed file is added to MRUList. That changes the count, which makes OK merge the
-		/// list.
+		/// A browsed file is added to MRUList. That changes the list, which makes OK merge it.
 		/// </summary>
 		private async void fileButton_Click(object sender, RoutedEventArgs e)
 		{
@@ -418,8 +417,8 @@ namespace MView
 					Settings.Default.ShortCut = 3;
 			}
 
-			// The list is merged only when its count differs from the stored list.
-			if (Settings.Default.MRUManage.Count != MRUList.Count)
+			// The list is merged only when it differs from the stored list.
+			if (!Settings.Default.MRUManage.MRUList.SequenceEqual(MRUList.Select(mf => mf.file)))
 			{
 				List<string> fl = [];
 				foreach (MRUFile mf in MRUList)
