@@ -824,10 +824,10 @@ namespace MView
 		private void TimeLine(int no)
 		{
 			if (_dbTotalPos < 1) return;
-			// Key enum values arrive here: 34..43 are D0..D9 and 74..83 are NumPad0..NumPad9, both
-			// reduced to 0..9. A negative number means register a favourite.
-			if (34 <= no && no <= 43) no -= 34;
-			else if (74 <= no && no <= 83) no -= 74;
+			// Key enum values arrive here: D0..D9 and NumPad0..NumPad9 are both reduced to 0..9.
+			// A negative number means register a favourite.
+			if ((int)Key.D0 <= no && no <= (int)Key.D9) no -= (int)Key.D0;
+			else if ((int)Key.NumPad0 <= no && no <= (int)Key.NumPad9) no -= (int)Key.NumPad0;
 
 			if (no < 0)   // Favorite registered
 			{
