@@ -512,7 +512,7 @@ namespace MView
 			}
 			if (App.AutoMode && _Theme.CheckTheme(this, msg, lParam))
 				handled = true;
-			if ((long)DpiHelper.DpiChanged == msg)
+			if (DpiHelper.DpiChanged == msg)
 			{		// assistive during resize operation
 				SliderSizeChange();
 				isOriginal = false; handled = true;
@@ -621,8 +621,7 @@ namespace MView
 			// Under half a second the label reads "Position" rather than 00:00:00.
 			PlayTime1.Text = 0.5 < position.TotalSeconds ?
 				string.Format(@"{0:hh\:mm\:ss}", position) : "Position";
-			string spd = $@"x {SpeedSlider:F1}";
-			Title = $@"{position:h\:mm\:ss} {_videoName} ({total - position:h\:mm\:ss}) {spd}";
+			Title = $@"{position:h\:mm\:ss} {_videoName} ({remaining:h\:mm\:ss}) x {SpeedSlider:F1}";
 			isHoldUpdate = false;
 		}
 
@@ -865,7 +864,7 @@ namespace MView
 
 			// Toggle: a second call restores the bounds saved in _backRect, or un-maximizes if the
 			// fit maximized.
-			if (false != isOriginal)    // From original size
+			if (isOriginal)    // From original size
 			{
 				if (WindowState.Maximized == WindowState)
 					Restores_Click(this, new RoutedEventArgs());
@@ -1256,11 +1255,11 @@ namespace MView
 			// restored only if the media was playing.
 			mediaElement.SpeedRatio = 1;      // change speed by restart
 			bool backPlay = isPlaying && !isPaused;
-			if (backPlay == true)
+			if (backPlay)
 				mediaElement.Pause();
 			await Task.Delay(100);
 			mediaElement.SpeedRatio = value;
-			if (backPlay == true)
+			if (backPlay)
 				mediaElement.Play();
 		}
 		private async void sliderSpeedRatio_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)

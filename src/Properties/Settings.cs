@@ -180,7 +180,7 @@ namespace MView.Properties
           ShortCut = reg.Flag.shortCut;
           Volume = reg.Flag.volume;
           // In the registry form a volume of zero is what marks the player as muted.
-          VolumeMute = reg.Flag.volume == 0 ? true : false;
+          VolumeMute = reg.Flag.volume == 0;
           TopMost = reg.Flag.topMost != 0;
           int x = 0;
           foreach (MViewReg.PlayFile file in reg.vPlayFile) {
