@@ -9,7 +9,7 @@ using System.Windows.Media;
 
 using Microsoft.Win32;
 
-using global::FileThumbnail;
+using FileThumbnail;
 
 using ControlLibrary;
 using MView.Properties;
@@ -78,14 +78,12 @@ namespace MView
 				bTopMost = BitConverter.ToBoolean(strByte, 8);  // Top Most Flag
 				bContinue = BitConverter.ToBoolean(strByte, 9); // Continue Play Flag
 				bMute = BitConverter.ToBoolean(strByte, 10);    // Mute Flag
-				// ToChar reads two bytes. The cast keeps only the low one, which on little-endian
-				// is the byte at this offset.
-				Volume = (byte)BitConverter.ToChar(strByte, 11);// Volume
+				Volume = strByte[11];                           // Volume
 				bAlpha = BitConverter.ToBoolean(strByte, 12);   // Alpha Flag
-				Alpha = (byte)BitConverter.ToChar(strByte, 13); // Alpha
+				Alpha = strByte[13];                            // Alpha
 
-				nMark = (byte)BitConverter.ToChar(strByte, 14); // Mark Count
-				Dummy = (byte)BitConverter.ToChar(strByte, 15); // Dummy
+				nMark = strByte[14];                            // Mark Count
+				Dummy = strByte[15];                            // Dummy
 
 				llStopTime = BitConverter.ToUInt64(strByte, 16);// Stop Time
 
