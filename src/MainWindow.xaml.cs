@@ -332,13 +332,13 @@ namespace MView
 					{
 						// Each copy gets a name from the current UTC ticks in 16 hex digits;
 						// entries whose image or media file no longer exists are left out.
-						string pans = Path.Combine(App.WorkPath, $"{DateTime.Now.ToUniversalTime().Ticks:x16}.png");
-						string images = Path.Combine(App.WorkPath, ThumbnailImage.NameConvert(item.strPath) + @".png");
-						if (File.Exists(images) && File.Exists(item.strPath))
+						string copy = Path.Combine(App.WorkPath, $"{DateTime.Now.ToUniversalTime().Ticks:x16}.png");
+						string scene = Path.Combine(App.WorkPath, ThumbnailImage.NameConvert(item.strPath) + @".png");
+						if (File.Exists(scene) && File.Exists(item.strPath))
 						{
-							File.Copy(images, pans, true);
+							File.Copy(scene, copy, true);
 							// Each line is "Image:path>File:path>Pos:time>".
-							sb.Append($"Image:{pans}>File:{item.strPath}>Pos:{new TimeSpan(item.Position)}>\n");
+							sb.Append($"Image:{copy}>File:{item.strPath}>Pos:{new TimeSpan(item.Position)}>\n");
 						}
 					}
 				}
@@ -346,30 +346,30 @@ namespace MView
 				{
 					if (isMusic)
 					{
-						string pans0 = Path.Combine(App.WorkPath, $"{DateTime.Now.ToUniversalTime().Ticks:x16}.png");
-						string images0 = Path.Combine(App.WorkPath, ThumbnailImage.NameConvert(_fileName) + @".png");
-						if(File.Exists(images0))
-							File.Copy(images0, pans0, true);
+						string copy = Path.Combine(App.WorkPath, $"{DateTime.Now.ToUniversalTime().Ticks:x16}.png");
+						string scene = Path.Combine(App.WorkPath, ThumbnailImage.NameConvert(_fileName) + @".png");
+						if(File.Exists(scene))
+							File.Copy(scene, copy, true);
 						else
 						{
 							// Music without a stored scene image gets the default music icon
 							// encoded as PNG, so every entry still has an image.
 							BitmapImage bitmap = new (new Uri(@"pack://application:,,,/Resources/music.png"));
 #pragma warning disable CA1416
-							using FileStream stream = new (pans0, FileMode.Create);
+							using FileStream stream = new (copy, FileMode.Create);
 							PngBitmapEncoder encoder = new (); encoder.Frames.Add(BitmapFrame.Create(bitmap));
 							encoder.Save(stream);
 #pragma warning restore CA1416
 						}
-						sb.Append($"Image:{pans0}>File:{_fileName}>Pos:{mediaElement.Position}>\n");
+						sb.Append($"Image:{copy}>File:{_fileName}>Pos:{mediaElement.Position}>\n");
 					}
 					else if (_thumbImage.isThumb)
 					{
 						foreach (var item in _thumbImage.vThumb1)
 						{
-							string pans = Path.Combine(App.WorkPath, $"{DateTime.Now.ToUniversalTime().Ticks:x16}.png");
-							ThumbnailImage.SceneToFile(pans, item.Image);
-							sb.Append($"Image:{pans}>File:{_fileName}>Pos:{item.time}>\n");
+							string copy = Path.Combine(App.WorkPath, $"{DateTime.Now.ToUniversalTime().Ticks:x16}.png");
+							ThumbnailImage.SceneToFile(copy, item.Image);
+							sb.Append($"Image:{copy}>File:{_fileName}>Pos:{item.time}>\n");
 						}
 					}
 				}
