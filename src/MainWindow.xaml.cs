@@ -807,9 +807,8 @@ namespace MView
 			try
 			{
 				Libs.BorderSize(out int hz, out int vt, 4);		// Change if not effective
-				Size dpi = new Size(96 * rate, 96 * rate);
 				RenderTargetBitmap rtb = new RenderTargetBitmap((int)Width - hz, (int)Height - vt,
-					dpi.Width, dpi.Height, System.Windows.Media.PixelFormats.Pbgra32);
+					96 * rate, 96 * rate, System.Windows.Media.PixelFormats.Pbgra32);
 				rtb.Render(mediaElement);
 				rtb.Freeze();
 				Clipboard.SetImage(rtb);

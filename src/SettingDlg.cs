@@ -443,8 +443,7 @@ namespace MView
 			 || fe.FindAncestor<ComboBoxItem>()?.Content is not MRUFile mf)
 				return;
 			
-			int inx = MRUList.IndexOf(mf);
-			MRUList.RemoveAt(inx);
+			MRUList.Remove(mf);
 		}
 
 		private void cmbFile_SelectionChanged(object sender, SelectionChangedEventArgs e)
