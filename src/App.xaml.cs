@@ -58,14 +58,17 @@ namespace MView
 			MView.Properties.Settings.Default.LoadSetting();
 
 			// Single mode: the file goes to the running window
-			Process current = Process.GetCurrentProcess();
-			IntPtr running = Process.GetProcessesByName(current.ProcessName).Where(p => p.Id != current.Id)
-				.Select(p => p.MainWindowHandle).FirstOrDefault(h => h != IntPtr.Zero);
-			if (MView.Properties.Settings.Default.SingleMode && running != IntPtr.Zero)
+			if (MView.Properties.Settings.Default.SingleMode)
 			{
-				Win32API.SendString(running, TimeSpan.Zero < StartTime ? $"{argName}>{StartTime}" : argName);
-				Shutdown();
-				return;
+				Process current = Process.GetCurrentProcess();
+				IntPtr running = Process.GetProcessesByName(current.ProcessName).Where(p => p.Id != current.Id)
+					.Select(p => p.MainWindowHandle).FirstOrDefault(h => h != IntPtr.Zero);
+				if (running != IntPtr.Zero)
+				{
+					Win32API.SendString(running, TimeSpan.Zero < StartTime ? $"{argName}>{StartTime}" : argName);
+					Shutdown();
+					return;
+				}
 			}
 			new MainWindow().Show();
 		}
